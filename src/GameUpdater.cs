@@ -17,7 +17,7 @@ public sealed class GameUpdater
     /// One client is shared by every updater and by both the JSON and file downloads.
     /// </summary>
     private static readonly HttpClient Http = new() { Timeout = TimeSpan.FromSeconds(60) };
-    private const string Jar = "Open_RSC_Client.jar";
+    public const string Jar = "Open_RSC_Client.jar";
     /// <summary>
     /// Stamp file kept inside the Java folder that holds the hash of the runtime archive it was
     /// unpacked from; RuntimeInstalled reads it back to decide whether Java must be replaced.

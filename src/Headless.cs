@@ -19,7 +19,9 @@ public static class Headless
         if (a.Headless == "install")
         {
             Paths.Use(a.Dir ?? Paths.DefaultInstallDir);
-            var target = Installer.Install(Paths.Root, shortcuts: false);
+            var settings = Config.Load(Paths.Root);
+            a.ApplyTo(settings);
+            var target = Installer.Install(Paths.Root, desktop: false, startMenu: false, from: settings);
             Console.WriteLine("LAUNCHER installed " + target);
             return 0;
         }
@@ -41,7 +43,7 @@ public static class Headless
             case "repair":
             case "update":
             {
-                var r = await new GameUpdater(config).Run(a.Headless == "repair");
+                var r = await new GameUpdater(config, null).Run(a.Headless == "repair");
                 Console.WriteLine($"LAUNCHER update {r.Outcome} {r.Version} {r.Message}");
                 return r.Outcome == GameUpdater.Outcome.Failed ? 1 : 0;
             }
@@ -85,7 +87,7 @@ public static class Headless
             }
             case "play":
             {
-                var u = await new GameUpdater(config).Run(false);
+                var u = await new GameUpdater(config, null).Run(false);
                 Console.WriteLine($"LAUNCHER update {u.Outcome} {u.Version}");
                 if (!GameUpdater.GameInstalled())
                 {

@@ -11,7 +11,7 @@ public static class Paths
     public const string ExeName = "RS-Classic-Continuum.exe";
     public const string ConfigName = "launcher.json";
 
-    private const string RegKey = @"Software\VALBETRA";
+    internal const string RegKey = @"Software\VALBETRA";
 
     public static string Root { get; private set; }
 
