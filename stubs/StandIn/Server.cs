@@ -127,11 +127,12 @@ public sealed class Server : IDisposable
             HttpListenerContext c;
             try { c = listener.GetContext(); }
             catch (Exception) { return; }
-            ThreadPool.QueueUserWorkItem(_ =>
+            // A thread of its own for each request, so a busy thread pool in the host never holds one up.
+            new Thread(() =>
             {
                 try { Answer(c); }
                 catch (Exception ex) { Reply(c, 500, new JsonObject { ["error"] = ex.Message }); }
-            });
+            }) { IsBackground = true }.Start();
         }
     }
 
