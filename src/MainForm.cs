@@ -90,7 +90,7 @@ public sealed class MainForm : Form
             PadConf.Merge(PadFile, Pad.ToDictionary(kv => kv.Key, kv => (string?)kv.Value.SelectedItem ?? ""));
             Status.Text = "Controller mapping saved.";
         };
-        RefreshLog.Click += (_, _) => LogView.Text = Log.Tail().Replace("\n", Environment.NewLine);
+        RefreshLog.Click += (_, _) => ShowLog();
         ImportOld.Click += (_, _) =>
         {
             OldClient.ImportPad(oldClient!);
@@ -100,7 +100,7 @@ public sealed class MainForm : Form
         SkipOld.Click += (_, _) => AnswerOldClient("The old client's settings were left alone.");
         LoadSettings();
         LoadPad();
-        RefreshLog.PerformClick();
+        ShowLog();
     }
 
     private static string PadFile => Path.Combine(Paths.Game, "pad.conf");
@@ -237,6 +237,8 @@ public sealed class MainForm : Form
         foreach (var kv in Pad)
             kv.Value.SelectedIndex = pad.TryGetValue(kv.Key, out var button) ? Math.Max(0, Array.IndexOf(PadConf.Buttons, button)) : 0;
     }
+
+    private void ShowLog() => LogView.Text = Log.Tail().Replace("\n", Environment.NewLine);
 
     private void AnswerOldClient(string outcome)
     {
