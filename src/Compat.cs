@@ -17,7 +17,7 @@ namespace Valbetra.Launcher
 
         extension(System.Windows.Forms.Application)
         {
-            /// <summary>Only system awareness exists before Windows 10's newer modes; elsewhere nothing changes.</summary>
+            /// <summary>Any aware mode becomes system awareness on Windows (SetProcessDPIAware); elsewhere nothing changes.</summary>
             public static bool SetHighDpiMode(System.Windows.Forms.HighDpiMode mode) =>
                 mode != System.Windows.Forms.HighDpiMode.DpiUnaware && Environment.OSVersion.Platform == PlatformID.Win32NT && SetProcessDPIAware();
         }

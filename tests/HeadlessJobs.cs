@@ -76,10 +76,7 @@ public sealed class HeadlessJobs : IDisposable
     public void OldClientIsFoundAndItsPadImportedKeepingTick()
     {
         Assert.Contains("LAUNCHER old-client none", rig.Cmd("old-client").Out);
-        var old = Path.Combine(rig.Home, "Downloads", "old-client");
-        Directory.CreateDirectory(old);
-        File.WriteAllText(Path.Combine(old, "pad.conf"), "act = B\ntick.ms = 30\n");
-        File.WriteAllText(Path.Combine(old, "update.conf"), "channel = aws\n");
+        var old = Rig.OldClientIn(Path.Combine(rig.Home, "Downloads", "old-client"), "act = B\ntick.ms = 30\n");
         Directory.CreateDirectory(rig.Game(""));
         File.WriteAllText(rig.Game("pad.conf"), "act = A\ntick.ms = 16\n");
         Assert.Contains("LAUNCHER old-client " + old, rig.Cmd("old-client").Out);

@@ -75,6 +75,15 @@ public sealed class Rig : IDisposable
 
     public string Game(string path) => Path.Combine(Root, "game", path);
 
+    /// <summary>Makes dir an old client's folder: its pad.conf, and an update.conf naming the channel.</summary>
+    public static string OldClientIn(string dir, string pad, string channel = "aws")
+    {
+        Directory.CreateDirectory(dir);
+        File.WriteAllText(Path.Combine(dir, "pad.conf"), pad);
+        File.WriteAllText(Path.Combine(dir, "update.conf"), "# old\nchannel = " + channel + "\n");
+        return dir;
+    }
+
     public void Dispose()
     {
         server.Dispose();

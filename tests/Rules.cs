@@ -81,13 +81,8 @@ public sealed class Rules : IDisposable
     [Fact]
     public void OnlyAnAwsChannelFolderIsAnOldClient()
     {
-        var dir = Path.Combine(rig.Dir, "old");
-        Directory.CreateDirectory(dir);
-        File.WriteAllText(Path.Combine(dir, "pad.conf"), "act = B\n");
-        File.WriteAllText(Path.Combine(dir, "update.conf"), "channel = AWS\n");
-        Assert.False(OldClient.IsOldClient(dir));
-        File.WriteAllText(Path.Combine(dir, "update.conf"), "# old\nchannel = aws\n");
-        Assert.True(OldClient.IsOldClient(dir));
+        Assert.False(OldClient.IsOldClient(Rig.OldClientIn(Path.Combine(rig.Dir, "old"), "act = B\n", "AWS")));
+        Assert.True(OldClient.IsOldClient(Rig.OldClientIn(Path.Combine(rig.Dir, "old"), "act = B\n")));
     }
 
     [Fact]

@@ -130,11 +130,7 @@ public sealed class Window : IDisposable
     [Fact]
     public void OffersTheOldClientOnceAndStagesANewerLauncher()
     {
-        var old = Path.Combine(rig.Dir, "old");
-        Directory.CreateDirectory(old);
-        File.WriteAllText(Path.Combine(old, "pad.conf"), "act = B\n");
-        File.WriteAllText(Path.Combine(old, "update.conf"), "channel = aws\n");
-        File.WriteAllText(Path.Combine(rig.Dir, OldClient.Marker), old);
+        File.WriteAllText(Path.Combine(rig.Dir, OldClient.Marker), Rig.OldClientIn(Path.Combine(rig.Dir, "old"), "act = B\n"));
         rig.Publish(1, "9.9.9");
         var local = Environment.GetEnvironmentVariable("LOCALAPPDATA");
         Environment.SetEnvironmentVariable("LOCALAPPDATA", rig.Dir);
