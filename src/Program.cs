@@ -48,7 +48,9 @@ public static class Program
         if (a.Headless is not null)
         {
             Log.Echo = true;
-            return Headless.Run(a, installed).GetAwaiter().GetResult();
+            // Exit rather than return: under Mono a [STAThread] Main that awaited can linger on its
+            // way out for half a minute or more, waiting on idle pool threads.
+            System.Environment.Exit(Headless.Run(a, installed).GetAwaiter().GetResult());
         }
 
         var firstRun = installed is null;
