@@ -336,9 +336,9 @@ public sealed class GameUpdater
         catch { return null; }
     }
 
-    private static bool JarWritable()
+    internal static bool JarWritable(string? game = null)
     {
-        string jar = Path.Combine(Paths.Game, Jar);
+        string jar = Path.Combine(game ?? Paths.Game, Jar);
         if (!File.Exists(jar)) return true;
         // FileShare.None makes the open fail while any other handle is open on the jar; a missing
         // jar counts as writable.

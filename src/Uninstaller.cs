@@ -40,16 +40,7 @@ public static class Uninstaller
         File.Exists(Path.Combine(root, Paths.ExeName)) && File.Exists(Path.Combine(root, Paths.ConfigName));
 
     /// <summary>The running game keeps its jar open, so the jar cannot be opened alone.</summary>
-    public static bool GameRunning(string root)
-    {
-        var jar = Path.Combine(root, "game", GameUpdater.Jar);
-        try
-        {
-            if (File.Exists(jar)) using (new FileStream(jar, FileMode.Open, FileAccess.ReadWrite, FileShare.None)) { }
-            return false;
-        }
-        catch (IOException) { return true; }
-    }
+    public static bool GameRunning(string root) => !GameUpdater.JarWritable(Path.Combine(root, "game"));
 
     /// <summary>Deletes what the launcher put into the folder, and its shortcuts; returns what is still in use.</summary>
     public static List<string> Remove(string root)
