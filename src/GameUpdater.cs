@@ -223,8 +223,8 @@ public sealed class GameUpdater
         if (manifest["delete"] is JsonArray dels)
             foreach (var d in dels)
             {
-                string p = Local(Paths.Game, (string?)d ?? "");
-                // Deletion is limited to existing files whose combined path starts with the game
+                string p = Path.GetFullPath(Local(Paths.Game, (string?)d ?? ""));
+                // Deletion is limited to existing files whose normalised path starts with the game
                 // folder plus a separator; directories are never removed.
                 if (p.StartsWith(Paths.Game + Path.DirectorySeparatorChar) && File.Exists(p)) File.Delete(p);
             }

@@ -45,6 +45,22 @@ public sealed class Rules : IDisposable
     }
 
     [Fact]
+    public async Task TheDeleteListRemovesOnlyFilesInsideTheGameFolder()
+    {
+        await Update();
+        rig.Publish(2);
+        var manifest = Path.Combine(rig.Tree, Config.DefaultChannel, "2", "manifest.json");
+        var m = System.Text.Json.Nodes.JsonNode.Parse(File.ReadAllText(manifest))!;
+        m["delete"] = new System.Text.Json.Nodes.JsonArray("old.dat", "../keep.txt");
+        File.WriteAllText(manifest, m.ToJsonString());
+        File.WriteAllText(rig.Game("old.dat"), "old");
+        File.WriteAllText(Path.Combine(rig.Root, "keep.txt"), "keep");
+        await Update();
+        Assert.False(File.Exists(rig.Game("old.dat")));
+        Assert.True(File.Exists(Path.Combine(rig.Root, "keep.txt")));
+    }
+
+    [Fact]
     public async Task AccountRefusesWithoutAnApiAndKeepsOnlyAStaySession()
     {
         var none = await new Account(new Config()).SignIn("ann", "pw1", true);
