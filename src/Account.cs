@@ -63,7 +63,7 @@ public sealed class Account
 
     private async Task<Reply> Call(HttpMethod method, string path, JsonNode? body)
     {
-        var api = Endpoints.Resolve(config.Api, "api").Api;
+        var api = Endpoints.Resolve(config.Api, "api").Url;
         if (api == "") return new Reply { Error = "no account service is configured" };
         try
         {

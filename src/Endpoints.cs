@@ -18,7 +18,7 @@ public static class Endpoints
     private static readonly Dictionary<string, string> Published = new();
 
     /// <summary>An endpoint's URL (empty when there is none) and how it was found.</summary>
-    public sealed record Resolved(string Api, string How);
+    public sealed record Resolved(string Url, string How);
 
     public static string UpdateBase(Config config)
     {
@@ -34,7 +34,7 @@ public static class Endpoints
         return kind == "site" ? new Resolved(BuiltInSite, "built-in") : new Resolved("", "none");
     }
 
-    public static string Site(Config config) => Resolve(config.Site, "site").Api;
+    public static string Site(Config config) => Resolve(config.Site, "site").Url;
 
     /// <summary>Learns the published site and api; a failure is logged and the start goes on.</summary>
     public static async Task Refresh(Config config)

@@ -80,8 +80,8 @@ public static class Headless
             {
                 var site = Endpoints.Resolve(config.Site, "site");
                 var api = Endpoints.Resolve(config.Api, "api");
-                Console.WriteLine($"LAUNCHER endpoints site {site.Api} {site.How}");
-                Console.WriteLine($"LAUNCHER endpoints api {(api.Api != "" ? api.Api : "none")} {api.How}");
+                Console.WriteLine($"LAUNCHER endpoints site {site.Url} {site.How}");
+                Console.WriteLine($"LAUNCHER endpoints api {(api.Url != "" ? api.Url : "none")} {api.How}");
                 Console.WriteLine($"LAUNCHER endpoints updates {Endpoints.UpdateBase(config)}");
                 return 0;
             }
