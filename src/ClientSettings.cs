@@ -9,13 +9,13 @@ namespace Valbetra.Launcher;
 
 public static class ClientSettings
 {
-    public static string File_ => System.IO.Path.Combine(Paths.Game, "clientSettings.conf");
+    public static string FilePath => System.IO.Path.Combine(Paths.Game, "clientSettings.conf");
 
-    public static System.Collections.Generic.Dictionary<string, string> Read() => PadConf.Read(File_);
+    public static System.Collections.Generic.Dictionary<string, string> Read() => PadConf.Read(FilePath);
 
     public static void Set(System.Collections.Generic.IDictionary<string, string> values)
     {
-        var lines = System.IO.File.Exists(File_) ? System.IO.File.ReadAllLines(File_).ToList() : new List<string>();
+        var lines = System.IO.File.Exists(FilePath) ? System.IO.File.ReadAllLines(FilePath).ToList() : new List<string>();
         // The ordinal copy serves as a to-do list: each key is removed once written, so only its
         // first line in the file is updated and later duplicate lines keep their old values.
         var pending = new Dictionary<string, string>(values, System.StringComparer.Ordinal);
@@ -36,6 +36,6 @@ public static class ClientSettings
         foreach (var kv in pending) lines.Add(kv.Key + "=" + kv.Value);
 
         System.IO.Directory.CreateDirectory(Paths.Game);
-        System.IO.File.WriteAllLines(File_, lines);
+        System.IO.File.WriteAllLines(FilePath, lines);
     }
 }

@@ -106,7 +106,7 @@ public sealed class MainForm : Form
     private static string PadFile => Path.Combine(Paths.Game, "pad.conf");
 
     /// <summary>Restores a minimized window and brings it forward; a second start asks for this.</summary>
-    public void BringToFront_()
+    public void RestoreAndActivate()
     {
         if (WindowState == FormWindowState.Minimized) WindowState = FormWindowState.Normal;
         Activate();

@@ -124,7 +124,7 @@ public static class Program
                 // the form throws, for instance after the form is disposed, the loop stops.
                 while (showEvent.WaitOne())
                 {
-                    try { form.BeginInvoke(new System.Action(form.BringToFront_)); }
+                    try { form.BeginInvoke(new System.Action(form.RestoreAndActivate)); }
                     catch { break; }
                 }
             })

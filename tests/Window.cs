@@ -106,7 +106,7 @@ public sealed class Window : IDisposable
         using var form = Open();
         form.Settings.Text = "fps=60" + Environment.NewLine + "sound=off";
         Click(form.SaveSettings);
-        Assert.Equal(new[] { "fps=60", "sound=off" }, File.ReadAllLines(ClientSettings.File_));
+        Assert.Equal(new[] { "fps=60", "sound=off" }, File.ReadAllLines(ClientSettings.FilePath));
     }
 
     [Fact]
@@ -157,7 +157,7 @@ public sealed class Window : IDisposable
     {
         using var form = Open();
         form.WindowState = FormWindowState.Minimized;
-        form.BringToFront_();
+        form.RestoreAndActivate();
         Assert.Equal(FormWindowState.Normal, form.WindowState);
     }
 }
