@@ -15,13 +15,13 @@ public static class Installer
     {
         dir = Path.GetFullPath(dir);
         Directory.CreateDirectory(dir);
-        string dest = Path.Combine(dir, "RS-Classic-Continuum.exe");
+        string dest = Path.Combine(dir, Paths.ExeName);
         string self = Environment.ProcessPath!;
         // The copy is skipped when the launcher already runs from the destination, compared
         // case-insensitively; otherwise an existing copy is overwritten.
         if (!string.Equals(Path.GetFullPath(self), dest, StringComparison.OrdinalIgnoreCase)) File.Copy(self, dest, true);
         // Write the folder's own settings once, unless they are already there.
-        if (!File.Exists(Path.Combine(dir, "launcher.json"))) { Paths.Use(dir); (from ?? new Config()).Save(dir); }
+        if (!File.Exists(Path.Combine(dir, Paths.ConfigName))) { Paths.Use(dir); (from ?? new Config()).Save(dir); }
         Paths.RecordInstall(dir);
         Uninstaller.Register(dir, true);
         // Both shortcuts target the copied executable and start in the install folder, and each

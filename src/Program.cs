@@ -61,7 +61,7 @@ public static class Program
             var existing = Paths.RecordedInstall();
             if (existing is not null)
             {
-                System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo(System.IO.Path.Combine(existing, "RS-Classic-Continuum.exe")) { UseShellExecute = false });
+                System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo(System.IO.Path.Combine(existing, Paths.ExeName)) { UseShellExecute = false });
                 return 0;
             }
             // Otherwise Root points at VALBETRA-Setup under the temp folder for this run.

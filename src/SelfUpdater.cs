@@ -81,7 +81,7 @@ public static class SelfUpdater
         var offered = Version.TryParse((string?)info?["version"] ?? "", out var v) ? v : null;
         if (offered == null || offered <= Current) return null;
 
-        var path = (string?)info["path"] ?? "RS-Classic-Continuum.exe";
+        var path = (string?)info["path"] ?? Paths.ExeName;
         var size = info["size"]?.GetValue<long>() ?? -1;
         var sha = ((string?)info["sha256"] ?? "").ToLowerInvariant();
 
