@@ -118,9 +118,6 @@ public sealed class GameUpdater
         if (!filesBase.EndsWith("/")) filesBase += "/";
 
         var files = Entries(manifest["files"]).Where(e => Wanted(e.Path)).ToList();
-        // Seed entries whose path also appears among the regular files are skipped, so the regular
-        // entry decides that path.
-        var seed = new Func<Entry, bool>(e => !files.Any(f => f.Path == e.Path));
         var needed = new List<Entry>();
         int n = 0;
         foreach (var e in files)
@@ -133,8 +130,10 @@ public sealed class GameUpdater
             // so only files of the right length get hashed.
             if (!File.Exists(p) || new FileInfo(p).Length != e.Size || Sha(p) != e.Sha256) needed.Add(e);
         }
-        // Seed files are only placed where no file is yet; they are never overwritten.
-        needed.AddRange(Entries(manifest["seed"]).Where(e => seed(e) && !File.Exists(Local(Paths.Game, e.Path))));
+        // Seed entries whose path also appears among the regular files are skipped, so the regular
+        // entry decides that path. Seed files are only placed where no file is yet; they are never
+        // overwritten.
+        needed.AddRange(Entries(manifest["seed"]).Where(e => !files.Any(f => f.Path == e.Path) && !File.Exists(Local(Paths.Game, e.Path))));
 
         // A manifest that names no runtime is fine only when one is already installed.
         var runtime = Entries(new JsonArray(manifest["runtime"]?.DeepClone())).FirstOrDefault();
@@ -153,7 +152,7 @@ public sealed class GameUpdater
         int swapped = 0;
         // When every file verifies and Java is current nothing is staged or moved, and the run
         // only rewrites settings and state.
-        if (needed.Count > 0 | runtimeNeeded)
+        if (needed.Count > 0 || runtimeNeeded)
         {
             // Checked before anything is deleted or downloaded, so a running game leaves both
             // staging and the live files untouched.
