@@ -3,7 +3,7 @@ using System.Text.Json.Nodes;
 namespace Valbetra.Launcher;
 
 /// <summary>
-/// No window at all, for the acceptance tests (spec section 11): each
+/// No window at all, for the acceptance tests: each
 /// command talks to the same core as the buttons, so what a tester checks
 /// here is what a player gets there. Prints one line per step.
 /// </summary>

@@ -6,7 +6,7 @@
 namespace Valbetra.Launcher;
 
 /// <summary>
-/// Appends to &lt;dir&gt;\Cache\logs\launcher.log and keeps one .1 generation.
+/// Appends to &lt;dir&gt;\logs\launcher.log and keeps one .1 generation.
 /// </summary>
 public static class Log
 {

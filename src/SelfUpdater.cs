@@ -4,7 +4,7 @@ using System.Text.Json.Nodes;
 namespace Valbetra.Launcher;
 
 /// <summary>
-/// The launcher's own update (spec sections 7.10 and 8.9, serving MVP).
+/// The launcher's own update.
 /// The launcher is a single exe, so a running one cannot overwrite itself:
 /// it downloads the new one beside itself, SHA-256 and size checked, and
 /// THIS run is exactly how the swap happens. Because of that, the new
