@@ -93,7 +93,7 @@ public static class Uninstaller
     {
         if (root == null || !IsInstall(root))
         {
-            MessageBox.Show("RS Classic Continuum is not installed here.", "Uninstall " + Title, MessageBoxButtons.OK, MessageBoxIcon.Error);
+            MessageBox.Show(Title + " is not installed here.", "Uninstall " + Title, MessageBoxButtons.OK, MessageBoxIcon.Error);
             return 1;
         }
         if (GameRunning(root))
@@ -101,12 +101,12 @@ public static class Uninstaller
             MessageBox.Show("The game is running. Close it, then uninstall again.", "Uninstall " + Title, MessageBoxButtons.OK, MessageBoxIcon.Warning);
             return 1;
         }
-        if (MessageBox.Show($"Remove RS Classic Continuum and its game files from {root}?", "Uninstall " + Title,
+        if (MessageBox.Show($"Remove {Title} and its game files from {root}?", "Uninstall " + Title,
                 MessageBoxButtons.YesNo, MessageBoxIcon.Question) != DialogResult.Yes)
             return 1;
         var left = Remove(root);
         Finish(root, left);
-        MessageBox.Show(left.Count == 0 ? "RS Classic Continuum was removed." : "RS Classic Continuum was removed; the last files go once this window closes.",
+        MessageBox.Show(left.Count == 0 ? Title + " was removed." : Title + " was removed; the last files go once this window closes.",
             "Uninstall " + Title, MessageBoxButtons.OK, MessageBoxIcon.Information);
         return 0;
     }
